@@ -796,7 +796,7 @@ namespace QuavaNex.Core
             long paidNow = input.OnCredit ? check.Money("paid_now", "Paid now", input.PaidNow, false, true) : 0;
             // The GST number's form is checked here; it is compared with the store's own number
             // only inside the transaction.
-            string buyerGstin = check.Gstin("buyer_gstin", "Buyer's GST number", input.BuyerGstin);
+            string buyerGstin = check.Gstin("buyer_gstin", "Buyer's GST number", input.BuyerGstin, false);
             // Unlike the preview, an invalid bill discount refuses the sale.
             int billDiscountBp = check.PercentBp("bill_discount_pct", "Bill discount", input.BillDiscountPct);
 
@@ -1099,7 +1099,7 @@ namespace QuavaNex.Core
             var where = new List<string>();
             var args = new List<object>();
             // Either date may be absent (null), in which case it adds no bound.
-            string from = check.Date("from", "From date", query.From), to = check.Date("to", "To date", query.To);
+            string from = check.Date("from", "From date", query.From, false), to = check.Date("to", "To date", query.To, false);
             // created_at is compared as text against the day's first and last second, so a "to"
             // date includes that whole day.
             if (from != null) { where.Add("created_at >= ?"); args.Add(from + " 00:00:00"); }

@@ -320,7 +320,7 @@ namespace QuavaNex.Core
 
         /// <summary>Records why a join was not answered: a refusal goes on staying on the screen until
         /// the cloud lets the copy join, anything else is only news.</summary>
-        public void JoinFailed(string message, long httpStatus)
+        public void JoinFailed(string message, long httpStatus = 0)
         {
             // Only a 403 is kept as a refusal, with a default sentence when the cloud gave none;
             // other statuses only set the problem line.
@@ -673,7 +673,7 @@ namespace QuavaNex.Core
             }
             // The code is required and capped at 40 characters; a bad code throws with the field
             // name "code".
-            string checked_ = new Check("").Text("code", "Enrolment code", code, required: true, max: 40);
+            string checked_ = new Check("").Text("code", "Enrolment code", code, required: true, maxLength: 40);
             // Sent without a key, to the address the owner typed once it has been cleaned.
             return new CloudRequest
             {

@@ -7,6 +7,9 @@
  * the due and inserts the payment inside one transaction, and Ledger rebuilds the balance entry by
  * entry from the same three sources that due is computed from.
  */
+using System;
+using System.Collections.Generic;
+
 namespace QuavaNex.Core;
 
 /// <summary>

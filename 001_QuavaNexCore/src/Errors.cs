@@ -17,6 +17,11 @@ namespace QuavaNex.Core
         Unauthorized,
         // Signed in, but not allowed this action.
         Forbidden,
+        // A screen cannot be built at all; the UI hands it to its error page.
+        Fatal,
+        // The names the UI uses for two of the kinds above.
+        Validation = Invalid,
+        Locked = Unauthorized,
     }
 
     public interface IClock

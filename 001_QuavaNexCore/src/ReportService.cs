@@ -140,8 +140,8 @@ namespace QuavaNex.Core
             string today = app.Today;
             // A missing from or to falls back to today, so a call with no arguments reports today
             // only. The checked values are day strings that compare correctly as text.
-            string fromDay = check.Date("from", "From date", from, required: false, fallback: today);
-            string toDay = check.Date("to", "To date", to, required: false, fallback: today);
+            string fromDay = check.Date("from", "From date", from, required: false, defaultValue: today);
+            string toDay = check.Date("to", "To date", to, required: false, defaultValue: today);
             // A reversed range fails rather than giving an empty report. Equal days are allowed
             // and give a one-day report.
             if (string.CompareOrdinal(fromDay, toDay) > 0) throw check.Fail("from", "The start date is after the end date.", ErrorKind.Invalid);

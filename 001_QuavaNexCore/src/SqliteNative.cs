@@ -26,16 +26,16 @@ namespace QuavaNex.Core
         /// Result codes from open, prepare and step: ROW means a result row is ready to read, DONE
         /// means the statement has run to completion.
         /// </summary>
-        public const int OK = 0, ROW = 100, DONE = 101, CONSTRAINT = 19;
+        public const int SQLITE_OK = 0, SQLITE_ROW = 100, SQLITE_DONE = 101, SQLITE_CONSTRAINT = 19;
         /// <summary>
         /// Storage classes returned by sqlite3_column_type for a column of the current row.
         /// </summary>
-        public const int TYPE_INTEGER = 1, TYPE_FLOAT = 2, TYPE_TEXT = 3, TYPE_BLOB = 4, TYPE_NULL = 5;
+        public const int SQLITE_INTEGER = 1, SQLITE_FLOAT = 2, SQLITE_TEXT = 3, SQLITE_BLOB = 4, SQLITE_NULL = 5;
         /// <summary>
         /// Bit flags for open_v2, combined with OR; for example 2 | 4 | 65536 = 65542 opens
         /// read-write, creates the file if it is missing, and serialises access to the connection.
         /// </summary>
-        public const int OPEN_READWRITE = 2, OPEN_CREATE = 4, OPEN_FULLMUTEX = 65536;
+        public const int SQLITE_OPEN_READONLY = 1, SQLITE_OPEN_READWRITE = 2, SQLITE_OPEN_CREATE = 4, SQLITE_OPEN_FULLMUTEX = 65536;
         /// <summary>
         /// Passing -1 as a bind destructor makes SQLite copy the bytes during the bind call, so the
         /// managed array may move or be collected as soon as the call returns.

@@ -11,5 +11,7 @@ public enum StockStatus
     /// <summary>
     /// Values rise as stock shrinks.
     /// </summary>
-    Out = 2
+    Out = 2,
+    /// <summary>The same as Out, under the name the inventory report uses.</summary>
+    OutOfStock = Out
 }

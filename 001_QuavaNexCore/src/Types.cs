@@ -136,6 +136,28 @@ namespace QuavaNex.Core
     /// </summary>
     public sealed class PasswordChangeInput { public string CurrentPassword; public string NewPassword; public string ConfirmPassword; }
 
+    /// <summary>
+    /// One login as the owner's staff list shows it; LoginId is the users.email column.
+    /// </summary>
+    public sealed class StaffMember
+    {
+        public long Id;
+        public string Name, LoginId, Mobile, Role, CreatedAt;
+        public bool IsActive;
+    }
+
+    /// <summary>A staff login the owner adds, as typed.</summary>
+    public sealed class StaffInput
+    {
+        public string Name, LoginId, Mobile, Password;
+    }
+
+    /// <summary>An owner's way back in with the recovery key, as typed.</summary>
+    public sealed class RecoveryInput
+    {
+        public string LoginId, Key, NewPassword, ConfirmPassword;
+    }
+
     public sealed class StoreProfile
     {
         public string StoreName;
@@ -814,6 +836,24 @@ namespace QuavaNex.Core
         public string CounselWhen = "";
         public string CounselTimes = "";
         public string CounselHow = "";
+    }
+
+    /// <summary>
+    /// One batch's share of a sale line in paise, GST inside: Gross at MRP, Discount = Gross - Net,
+    /// Taxable + Gst = Net. Made by Pricing.Sale.
+    /// </summary>
+    public sealed class LineAmounts
+    {
+        public long Gross, Discount, Taxable, Gst, Net;
+    }
+
+    /// <summary>
+    /// A bill's sums in paise; Total is the lines' net rounded to the rupee and RoundOff the
+    /// difference (may be negative). All zero when new. Made by Pricing.Totals.
+    /// </summary>
+    public sealed class BillTotals
+    {
+        public long Gross, Discount, Taxable, Gst, RoundOff, Total;
     }
 
     /// <summary>

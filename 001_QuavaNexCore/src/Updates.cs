@@ -114,7 +114,7 @@ namespace QuavaNex.Core
         private const string FeedKey = "update_feed";
 
         // The publisher's own update feed, used when no other address is set.
-        public const string PublisherFeed = "https://updates.example/api/v1/release.json";
+        public const string PublisherFeed = "https://cloud.quavanex.example/api/v1/release.json";
 
         // The folder a shopkeeper can drop an update into: a file that names a
         // version, its installer and the fingerprint. A file that cannot say

@@ -266,7 +266,8 @@ namespace QuavaNex.UI
             }
 
             // Demo data is seeded before the folder is opened, so the services that open next see
-            // it.
+            // it, and after the cloud is chosen, so a demo's trial is never paused.
+            ChooseCloud();
             if (Platform.AppPaths.HasFlag("demo"))
             {
                 try { DemoData.Seed(Platform.AppPaths.DataDirectory, null); }
@@ -275,7 +276,6 @@ namespace QuavaNex.UI
             Services = AppServices.Open(Platform.AppPaths.DataDirectory);
             Platform.LocalSettings.TidyUp();
             LanHost.StartIfEnabled();  // open to this computer's colleagues (default: off)
-            ChooseCloud();
             // The update check runs guarded, 1.5 seconds after start-up.
             Later(Updater.AtStart, 1500);
         }

@@ -86,11 +86,12 @@ namespace QuavaNex.UI
         }
 
         /// <summary>A scrollable box holding the paragraphs of the Privacy Policy and Terms.</summary>
-        public static VisualElement PolicyBox(bool tall)
+        public static VisualElement PolicyBox(bool tall = false, bool open = false)
         {
-            // tall only switches the style class; the content stays the same.
+            // tall (open, to the settings dialog) only switches the style class; the content stays
+            // the same.
             var scroll = new ScrollView(ScrollViewMode.Vertical) { horizontalScrollerVisibility = ScrollerVisibility.Hidden }
-                .Cls(tall ? "policy policy--tall" : "policy");
+                .Cls(tall || open ? "policy policy--tall" : "policy");
             SmoothScroll.Attach(scroll);
             var inner = Ui.El("policy__inner");
             inner.Add(Ui.Text("Privacy Policy and Terms of Use · version 2026-11, in force from 1 November 2026", "t-small t-muted mb"));

@@ -268,6 +268,157 @@ namespace QuavaNex.UI
         string patientBoxFor = "-";
         Label requestClock;
 
+        /// <summary>
+        /// Lays the page out around the static draft: the request's bar when the bill answers a customer
+        /// request, the search box and its results, the cart, the customer and doctor, the Schedule H1/X
+        /// patient box, payment and the totals with the two save buttons. Every field writes straight
+        /// into the draft, so what was typed outlives leaving the page.
+        /// </summary>
+        public override void Build(VisualElement view, RouteArgs args)
+        {
+            // "?request=<id>" starts the request's bill, unless the draft already is that request's
+            // bill, which keeps what was typed on it when the page is opened again.
+            var requestId = args.GetId("request");
+            if (requestId.HasValue && (draft.Request == null || draft.Request.Id != requestId.Value))
+                StartFromRequest(requestId.Value);
+            // "?mobile=&name=" comes from a customer's page: the bill is for that customer. A reload
+            // with the same number keeps a name corrected since.
+            if (args.Has("mobile") && args.Get("mobile") != draft.Mobile)
+            {
+                draft.Mobile = args.Get("mobile");
+                draft.Name = args.Get("name", "");
+            }
+
+            view.Add(Ui.PageHeader("New bill", "Type a medicine's name or scan its pack. Stock is taken from the batch that expires first.",
+                Ui.Button("Clear bill", ConfirmClear, "ghost", Icons.Delete)));
+
+            // A bill for a customer request shows what was asked for, the time left to bill it, and a
+            // way to pass it to another pharmacy. TickRequest fills the clock every second.
+            if (draft.Request != null)
+            {
+                var request = draft.Request;
+                requestClock = Ui.Text("", "orderbar__clock");
+                view.Add(Ui.El("orderbar orderbar--bill",
+                    Ui.Icon(Icons.Bell, "orderbar__bell"),
+                    Ui.El("orderbar__main",
+                        Ui.Text("Bill for a request from the app", "orderbar__title"),
+                        Ui.Text(request.CustomerName + "  ·  " + Fmt.Asked(request)
+                                + (string.IsNullOrEmpty(request.Note) ? "" : "  ·  " + request.Note), "orderbar__text")),
+                    requestClock,
+                    Ui.Button("Transfer", TransferRequest, "secondary", Icons.Forward).Cls("btn--sm")));
+                view.schedule.Execute(TickRequest).Every(1000);
+            }
+
+            // The search box: typing lists matches, and the key handler trickles down so Enter and the
+            // arrow keys reach it before the text field's own handling.
+            search = Ui.Search("Type a medicine's name or scan its barcode, then press Enter", RunSearch, out VisualElement searchBox);
+            search.name = "billing-search";
+            search.RegisterCallback<KeyDownEvent>(OnSearchKey, TrickleDown.TrickleDown);
+            resultsHost = Ui.El(null);
+            cartHost = Ui.El(null);
+            var cart = Ui.Card("Medicines");
+            cart.Add(searchBox);
+            cart.Add(resultsHost);
+            cart.Add(form.Custom("items", null, cartHost));
+
+            // The customer: the mobile number is looked up as it is typed, and the chip says whether
+            // the customer is new or returning.
+            customerChip = Ui.Text("", "t-small t-muted");
+            customerChip.style.display = DisplayStyle.None;
+            var customer = Ui.Card("Customer");
+            customer.Add(Ui.El("form-grid",
+                form.Text("customer_mobile", "Mobile number *", draft.Mobile, "10-digit mobile number", null, false, false, 0, "third"),
+                form.Text("customer_name", "Customer / patient name *", draft.Name, null, null, false, false, 0, "third"),
+                form.Text("doctor_name", "Doctor's name", draft.Doctor, null, "Needed for Schedule H1 and X medicines.", false, false, 0, "third"),
+                form.Text("buyer_gstin", "Buyer's GST number (B2B)", draft.BuyerGstin, null, "Only for a sale to a business.", false, false, 0, "third")));
+            customer.Add(customerChip);
+            form.Input("customer_mobile").RegisterValueChangedCallback(evt => App.Guard(() => { draft.Mobile = evt.newValue; LookupCustomer(); }));
+            form.Input("customer_name").RegisterValueChangedCallback(evt => draft.Name = evt.newValue);
+            form.Input("doctor_name").RegisterValueChangedCallback(evt => draft.Doctor = evt.newValue);
+            form.Input("buyer_gstin").RegisterValueChangedCallback(evt => draft.BuyerGstin = evt.newValue);
+
+            // The patient and prescription, shown by UpdatePatientBox only when a Schedule H1 or X
+            // medicine is on the bill; the Schedule X fields show only for X.
+            var idChoices = new List<string> { Choose };
+            idChoices.AddRange(BillingService.IdProofs);
+            patientNotice = Ui.El(null);
+            patientAgeField = form.Text("patient_age", "Patient's age *", draft.PatientAge, "Years", null, false, false, 0, "third");
+            patientGenderField = form.Select("patient_gender", "Gender *", GenderChoices, Choose, null, "third");
+            prescriptionCopyField = form.Switch("prescription_copy", "A photocopy (Xerox) of the prescription is kept", draft.PrescriptionCopy, null, "full");
+            scheduleXFields = new[]
+            {
+                form.Text("doctor_address", "Doctor's address *", draft.DoctorAddress, null, null, false, false, 0, "third"),
+                form.Text("doctor_reg_no", "Doctor's registration no. *", draft.DoctorRegNo, null, null, false, false, 0, "third"),
+                form.Text("prescription_date", "Prescription date *", draft.PrescriptionDate, "DD/MM/YYYY", null, false, false, 0, "third"),
+                form.Select("patient_id_type", "Patient's ID proof", idChoices, Choose, null, "third"),
+                form.Text("patient_id_number", "ID proof number", draft.PatientIdNumber, null, "Only the last 4 digits of an Aadhaar number are kept.", false, false, 0, "third"),
+            };
+            patientBox = Ui.Card("Patient and prescription");
+            patientBox.Add(patientNotice);
+            var patientGrid = Ui.El("form-grid",
+                form.Text("patient_name", "Patient's name", draft.PatientName, "Same as the customer", null, false, false, 0, "third"),
+                form.Text("patient_address", "Patient's address *", draft.PatientAddress, null, null, false, false, 0, "third"),
+                patientAgeField, patientGenderField);
+            foreach (var field in scheduleXFields) patientGrid.Add(field);
+            patientGrid.Add(prescriptionCopyField);
+            patientBox.Add(patientGrid);
+            form.Input("patient_name").RegisterValueChangedCallback(evt => draft.PatientName = evt.newValue);
+            form.Input("patient_address").RegisterValueChangedCallback(evt => draft.PatientAddress = evt.newValue);
+            form.Input("patient_age").RegisterValueChangedCallback(evt => draft.PatientAge = evt.newValue);
+            form.Input("doctor_address").RegisterValueChangedCallback(evt => draft.DoctorAddress = evt.newValue);
+            form.Input("doctor_reg_no").RegisterValueChangedCallback(evt => draft.DoctorRegNo = evt.newValue);
+            form.Input("prescription_date").RegisterValueChangedCallback(evt => draft.PrescriptionDate = evt.newValue);
+            form.Input("patient_id_number").RegisterValueChangedCallback(evt => draft.PatientIdNumber = evt.newValue);
+            prescriptionCopyField.Q<Toggle>().RegisterValueChangedCallback(evt => draft.PrescriptionCopy = evt.newValue);
+
+            // Payment: on credit, what is paid now and how; the rest is owed by the customer.
+            var paidBy = new[] { PaymentModes.Label(PaymentModes.Cash), PaymentModes.Label(PaymentModes.Upi), PaymentModes.Label(PaymentModes.Card) };
+            var creditBox = Ui.El("form-grid",
+                form.Text("paid_now", "Paid now (optional)", draft.PaidNow, "0", "The rest is added to what the customer owes.", false, false, 0, "half"),
+                form.Select("paid_now_by", "Paid now by", paidBy, PaymentModes.Label(draft.PaidNowBy), null, "half"));
+            creditBox.style.display = draft.Payment == PaymentModes.Credit ? DisplayStyle.Flex : DisplayStyle.None;
+            form.Input("paid_now").RegisterValueChangedCallback(evt => draft.PaidNow = evt.newValue);
+            form.Box("paid_now_by").Q<DropdownField>().RegisterValueChangedCallback(evt => draft.PaidNowBy = evt.newValue.ToLowerInvariant());
+            var payment = Ui.Segmented(
+                new[] { PaymentModes.Cash, PaymentModes.Upi, PaymentModes.Card, PaymentModes.Credit },
+                new[] { "Cash", "UPI", "Card", "Credit" },
+                draft.Payment,
+                key =>
+                {
+                    draft.Payment = key;
+                    creditBox.style.display = key == PaymentModes.Credit ? DisplayStyle.Flex : DisplayStyle.None;
+                });
+
+            // The totals come from BillingService.Preview through Recompute, which also enables the
+            // two save buttons.
+            saveButton = Ui.Button("Save without printing", () => Save(false), "secondary", Icons.Check);
+            printButton = Ui.Button("Save and print", () => Save(true), "primary", Icons.Print);
+            var side = Ui.Card("Payment");
+            side.Add(form.Custom("payment_mode", null, payment));
+            side.Add(creditBox);
+            side.Add(form.Text("bill_discount_pct", "Bill discount %", draft.BillDiscount, "0", null, false, false, 0, null));
+            form.Input("bill_discount_pct").RegisterValueChangedCallback(evt => { draft.BillDiscount = evt.newValue; Recompute(); });
+            side.Add(Ui.El("totals",
+                TotalRow("items", "Items"),
+                TotalRow("gross", "MRP value"),
+                TotalRow("discount", "Discount"),
+                TotalRow("taxable", "Taxable value"),
+                TotalRow("gst", "GST"),
+                TotalRow("round", "Round off"),
+                TotalRow("total", "Total")));
+            side.Add(Ui.El("row gap mt", printButton, saveButton));
+
+            view.Add(Ui.El("billing",
+                Ui.El("billing__main", cart, customer, patientBox),
+                Ui.El("billing__side", side)));
+
+            // RenderCart ends in Recompute, which sets up the patient box and the totals.
+            RenderCart();
+            LookupCustomer();
+            // The cursor starts in the search box, where a barcode reader types.
+            search.schedule.Execute(() => search.Focus()).StartingIn(30);
+        }
+
         VisualElement TotalRow(string key, string label)
         {
             // The amount label is kept under its key so Recompute can rewrite it without

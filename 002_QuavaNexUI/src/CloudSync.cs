@@ -50,7 +50,7 @@ namespace QuavaNex.UI
                     Updater.Check();
                     done(null);
                 }
-                catch (AppException error) { done(error.Message); }
+                catch (AppException ex) { done(ex.Message); }
             });
         }
 
@@ -106,7 +106,7 @@ namespace QuavaNex.UI
                     // The dashboard reads the new status when it is drawn.
                     if (done == null && Nav.CurrentUrl == "/dashboard") Nav.Reload();
                 }
-                catch (AppException error) { Cloud.JoinFailed(error.Message); done?.Invoke(error.Message); }
+                catch (AppException ex) { Cloud.JoinFailed(ex.Message); done?.Invoke(ex.Message); }
             });
         }
 
@@ -133,7 +133,7 @@ namespace QuavaNex.UI
                     Updater.Check();
                     done?.Invoke(null);
                 }
-                catch (AppException error) { Cloud.Failed(error.Message); done?.Invoke(error.Message); }
+                catch (AppException ex) { Cloud.Failed(ex.Message); done?.Invoke(ex.Message); }
             });
         }
 
@@ -168,7 +168,7 @@ namespace QuavaNex.UI
                     WatchPayment();
                     done(null);
                 }
-                catch (AppException error) { done(error.Message); }
+                catch (AppException ex) { done(ex.Message); }
             });
         }
 

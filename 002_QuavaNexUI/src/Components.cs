@@ -41,8 +41,12 @@ namespace QuavaNex.UI
         public Action<ImageData> Changed;
         public VisualElement Element { get; }
 
-        public ImagePicker(string dialogTitle, string buttonText, byte[] existing = null, bool wide = false, string emptyIcon = "\uE91B")
+        /// <summary>document is another name for wide, and icon for emptyIcon.</summary>
+        public ImagePicker(string dialogTitle, string buttonText, byte[] existing = null, bool wide = false, string emptyIcon = "\uE91B",
+                           bool document = false, string icon = null)
         {
+            wide |= document;
+            emptyIcon = icon ?? emptyIcon;
             this.dialogTitle = dialogTitle;
             preview = Ui.El(wide ? "picker__preview picker__preview--wide" : "picker__preview");
             info = Ui.Text("PNG or JPG, up to 1 MB", "t-small t-muted mt-s");
@@ -200,11 +204,13 @@ namespace QuavaNex.UI
 
         /// <summary>
         /// Needs App.OverlayHost to be set. The returned scrim is the handle callers pass to Close.
+        /// With closeOnScrim, a click on the scrim outside the panel closes the dialog.
         /// </summary>
-        public static VisualElement Show(string title, VisualElement body, bool wide = false)
+        public static VisualElement Show(string title, VisualElement body, bool wide = false, bool closeOnScrim = false)
         {
             var panel = Ui.El(wide ? "dialog dialog--wide" : "dialog", Ui.Text(title, "dialog__title"), body);
             var scrim = Ui.El("scrim", panel);
+            if (closeOnScrim) scrim.RegisterCallback<ClickEvent>(e => { if (e.target == scrim) Close(scrim); });
             App.OverlayHost.Add(scrim);
             Open.Add(scrim);
             return scrim;

@@ -49,20 +49,33 @@ namespace QuavaNex.UI
         /// <summary>Called when Enter is pressed in a single-line field.</summary>
         public Action OnSubmit;
 
+        /// <summary>A text field. help is another name for hint, and cls, columnClass and wide
+        /// (the "wide" span) other ways to give the span; a revealable field is a password field
+        /// with a Show switch beside it.</summary>
         public VisualElement Text(string key, string label, string value = "", string placeholder = null,
                                   string hint = null, bool password = false, bool multiline = false,
-                                  int maxLength = 0, string span = null)
+                                  int maxLength = 0, string span = null, string help = null, string cls = null,
+                                  string columnClass = null, bool wide = false, bool revealable = false)
         {
             var input = new TextField { value = value ?? "", multiline = multiline };
-            if (password) input.isPasswordField = true;
+            if (password || revealable) input.isPasswordField = true;
             if (maxLength > 0) input.maxLength = maxLength;
             if (!string.IsNullOrEmpty(placeholder)) input.textEdition.placeholder = placeholder;
-            return Register(key, label, input, hint, span, () => input.value, v => input.value = v ?? "", input);
+            VisualElement control = input;
+            if (revealable)
+            {
+                var show = new Toggle { text = "Show" };
+                show.RegisterValueChangedCallback(e => input.isPasswordField = !e.newValue);
+                control = Ui.El("row", input, show);
+            }
+            return Register(key, label, control, hint ?? help, span ?? cls ?? columnClass ?? (wide ? "wide" : null),
+                            () => input.value, v => input.value = v ?? "", input);
         }
 
         public VisualElement Select(string key, string label, IList<string> choices, string value,
-                                    string hint = null, string span = null)
+                                    string hint = null, string span = null, string cls = null)
         {
+            span = span ?? cls;
             // The choices are copied, so later changes to the caller's list do not affect the
             // dropdown.
             var list = new List<string>(choices);

@@ -67,7 +67,7 @@ namespace QuavaNex.UI
 
         /// <summary>The medicine fields, with the match list under the name. Only a new medicine is matched;
         /// editing one already calls it something, and offering the list again would only get in the way.</summary>
-        public static VisualElement Build(Form form, string prefix, Medicine existing)
+        public static VisualElement Build(Form form, string prefix = "", Medicine existing = null)
         {
             // A new medicine starts at "5%", the same text Apply treats as unchanged when
             // onlyBlanks is set.

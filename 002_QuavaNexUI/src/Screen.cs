@@ -48,14 +48,14 @@ namespace QuavaNex.UI
     /// </summary>
     internal static class Cells
     {
-        public static VisualElement Head(string text, float width, bool right = false)
+        public static VisualElement Head(string text, float width = 0, bool right = false)
         {
             var cell = Ui.Text(text, right ? "table__th table__th--right" : "table__th");
             Size(cell, width);
             return cell;
         }
 
-        public static VisualElement Cell(VisualElement content, float width, bool right = false)
+        public static VisualElement Cell(VisualElement content, float width = 0, bool right = false)
         {
             var cell = Ui.El(right ? "table__td table__td--right" : "table__td", content);
             Size(cell, width);

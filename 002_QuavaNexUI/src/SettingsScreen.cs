@@ -22,6 +22,12 @@ namespace QuavaNex.UI
 	[Route("/settings")]
 	public sealed class SettingsScreen : Screen
 	{
+		/// <summary>The address of this page opened at the section with the given heading.</summary>
+		public static string Link(string sectionTitle)
+		{
+			return RouteArgs.Build("/settings", "section", sectionTitle);
+		}
+
 		/// <summary>Whether a newer QuavaNex is out, and the button that installs it.</summary>
 		static VisualElement UpdatePanel()
 		{

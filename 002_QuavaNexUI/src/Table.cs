@@ -25,6 +25,7 @@ namespace QuavaNex.UI
             public float Flex;
             public float Width;
             public bool Right;
+            public bool Shrink;
         }
 
         /// <summary>
@@ -39,21 +40,22 @@ namespace QuavaNex.UI
         /// <summary>When set, a click on a row (not on a button in it) is this.</summary>
         public Action<T> RowClick;
 
-        /// <summary>A column whose cell is a custom element.</summary>
-        public Table<T> Col(string header, Func<T, VisualElement> cell, float flex = 1f, float width = 0f, bool right = false)
+        /// <summary>A column whose cell is a custom element; shrink lets a fixed-width column give
+        /// up some of its width when the row is short of room.</summary>
+        public Table<T> Col(string header, Func<T, VisualElement> cell, float flex = 1f, float width = 0f, bool right = false, bool shrink = false)
         {
-            columns.Add(new Column { Header = header, Cell = cell, Flex = flex, Width = width, Right = right });
+            columns.Add(new Column { Header = header, Cell = cell, Flex = flex, Width = width, Right = right, Shrink = shrink });
             return this;
         }
 
-        /// <summary>A text column.</summary>
-        public Table<T> Text(string header, Func<T, string> text, float flex = 1f, float width = 0f, bool right = false, string classes = null)
+        /// <summary>A text column; a numeric one is aligned to the right.</summary>
+        public Table<T> Text(string header, Func<T, string> text, float flex = 1f, float width = 0f, bool numeric = false, string cls = null)
         {
-            return Col(header, row => Ui.Text(text(row), classes), flex, width, right);
+            return Col(header, row => Ui.Text(text(row), cls), flex, width, numeric);
         }
 
         /// <summary>A text column whose cell has two lines.</summary>
-        public Table<T> Two(string header, Func<T, string> main, Func<T, string> sub, float flex = 2f, float width = 0f)
+        public Table<T> Two(string header, Func<T, string> main, Func<T, string> sub, float grow = 2f, float width = 0f)
         {
             return Col(header, row =>
             {
@@ -62,19 +64,19 @@ namespace QuavaNex.UI
                 // The second line is added only when sub gives a non-empty string.
                 if (!string.IsNullOrEmpty(second)) cell.Add(Ui.Text(second, "table__sub"));
                 return cell;
-            }, flex, width);
+            }, grow, width);
         }
 
         /// <summary>
         /// The built list, or the empty state when there are no rows. When there are more rows than
         /// <see cref="MaxRows"/>, a line says how many are shown and suggests searching.
         /// </summary>
-        public VisualElement Build(IList<T> rows, string emptyIcon, string emptyTitle,
-                                   string emptyHint = null, VisualElement emptyAction = null)
+        public VisualElement Build(IList<T> rows, string emptyIcon, string empty,
+                                   string hint = null, VisualElement action = null)
         {
             // A null or empty list returns the empty-state element instead of a table, so no
             // header is built.
-            if (rows == null || rows.Count == 0) return Ui.Empty(emptyIcon, emptyTitle, emptyHint, emptyAction);
+            if (rows == null || rows.Count == 0) return Ui.Empty(emptyIcon, empty, hint, action);
             var table = Ui.El("table");
             var head = Ui.El("table__head");
             foreach (var column in columns)
@@ -124,12 +126,12 @@ namespace QuavaNex.UI
 
         static void Size(VisualElement element, Column column)
         {
-            // A fixed-width column never shrinks. Flex columns share the rest of the space in
-            // proportion to Flex, so columns with flex 2 and 1 get two thirds and one third of it.
+            // A fixed-width column shrinks only when Shrink is set. Flex columns share the rest of the
+            // space in proportion to Flex, so columns with flex 2 and 1 get two thirds and one third of it.
             if (column.Width > 0)
             {
                 element.style.width = column.Width;
-                element.style.flexShrink = 0;
+                element.style.flexShrink = column.Shrink ? 1 : 0;
             }
             else
             {

@@ -26,7 +26,7 @@ namespace QuavaNex.UI
         /// Base factory for every container here: classes is a space-separated class string passed
         /// to Cls, and children are passed to With in the order given.
         /// </summary>
-        public static VisualElement El(string classes, params VisualElement[] children)
+        public static VisualElement El(string classes = null, params VisualElement[] children)
         {
             return new VisualElement().Cls(classes).With(children);
         }
@@ -60,8 +60,9 @@ namespace QuavaNex.UI
             return icon;
         }
 
-        public static Button Button(string text, Action onClick, string variant = "primary", string icon = null)
+        public static Button Button(string text, Action onClick, string variant = "primary", string icon = null, string style = null)
         {
+            variant = style ?? variant;   // style is another name for variant
             Button button = new Button().Cls("btn");
             // Primary is the plain btn look, so it adds no modifier, and neither does a null or
             // empty variant; any other variant adds btn--<variant>, e.g. "secondary" gives

@@ -1,7 +1,8 @@
 /*
  * Runs the uninstall in two stages from the same executable. Started without /REMOVE=, Main asks
  * for confirmation unless /S is given, copies itself into the temp folder, starts that copy with
- * /REMOVE=<its own folder> (plus /S), and exits. The copy sees /REMOVE= and calls Remove. Remove
+ * /REMOVE=<its own folder> (plus /S), and exits (under Mono, with the copy's exit code once the
+ * copy has ended). The copy sees /REMOVE= and calls Remove. Remove
  * checks that the folder holds QuavaNex and that QuavaNex is closed, then deletes the desktop
  * link, the Start menu folder and the uninstall key, and finally deletes the folder with retries.
  * The exit code is 0 on success or hand-off, 1 on failure and 2 when the user declines.
@@ -30,10 +31,10 @@ namespace QuavaNexSetup
         static int Main(string[] args)
         {
             Common.SetProcessDPIAware();
-            Application.EnableVisualStyles();
             // With /S every message box is skipped, so the outcome shows only in the exit code and
-            // the log.
+            // the log; and no window is drawn, so under Mono it needs no X display.
             bool silent = Common.HasFlag(args, "/S");
+            if (!silent) Application.EnableVisualStyles();
 
             string removeFolder = Common.GetValue(args, "/REMOVE=");
             if (removeFolder == null)
@@ -64,10 +65,22 @@ namespace QuavaNexSetup
                 try
                 {
                     File.Copy(Application.ExecutablePath, copy, true);
+                    // Under Mono the copy needs the user32.dll stand-in beside it, where Mono looks
+                    // for it by name.
+                    string user32 = Path.Combine(folder, "libuser32.so");
+                    if (File.Exists(user32)) File.Copy(user32, Path.Combine(Path.GetTempPath(), "libuser32.so"), true);
                     ProcessStartInfo start = new ProcessStartInfo(copy,
                         "\"/REMOVE=" + folder + "\"" + (silent ? " /S" : ""));
                     start.UseShellExecute = false;
-                    Process.Start(start);
+                    Process copyProcess = Process.Start(start);
+                    // Linux lets a running program's file be deleted, so under Mono this process
+                    // waits for the copy and ends with its code, keeping xvfb-run's display up for
+                    // the copy's message box.
+                    if (Environment.OSVersion.Platform == PlatformID.Unix)
+                    {
+                        copyProcess.WaitForExit();
+                        return copyProcess.ExitCode;
+                    }
                     // Returns without waiting for the copy, so this process exits and releases its
                     // own file inside the folder; the retry loop in Remove gives it time to do so.
                     return 0;
