@@ -492,13 +492,13 @@ namespace QuavaNex.UI
                     }
                 if (shorter.Count > 0)
                 {
-                    body.Add(Ui.Notice("warn", Fmt.Count(products, "product") + " carry a shorter HSN code (" + string.Join(", ", shorter) + "). GST returns ask for the full code.", null, "View"));
+                    body.Add(Ui.Notice("warn", Fmt.Count(products, "product") + (products == 1 ? " carries" : " carry") + " a shorter HSN code (" + string.Join(", ", shorter) + "). GST returns ask for the full code.", null, "View"));
                     body.Add(Ui.Row(Ui.Button("Change these to " + standard, () =>
                         Dialog.Confirm("Change the HSN codes?", Fmt.Count(products, "product") + " with the code " + string.Join(" or ", shorter) + " get " + standard + ".", "Change", () =>
                         {
                             int changed = 0;
                             foreach (var code in shorter) changed += Services.Inventory.ReplaceHsn(code, standard);
-                            Toast.Show(Fmt.Count(changed, "product") + " now carry HSN code " + standard + ".", "ok");
+                            Toast.Show(Fmt.Count(changed, "product") + (changed == 1 ? " now carries" : " now carry") + " HSN code " + standard + ".", "ok");
                             render();
                         }), "primary")));
                 }

@@ -56,6 +56,7 @@ namespace UnityEngine
         public static void Boot(string[] args)
         {
             Args = args ?? new string[0];
+            // Time's clock starts on first use, so start-up is its zero.
             _ = Time.realtimeSinceStartup;
             foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "QuavaNex*.dll"))
             {

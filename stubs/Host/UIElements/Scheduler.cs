@@ -58,7 +58,7 @@ namespace UnityEngine.UIElements
             this.element = element;
             this.action = action;
             start = clock.ElapsedMilliseconds;
-            List();
+            Enlist();
         }
 
         public IVisualElementScheduledItem StartingIn(long delayMs)
@@ -96,10 +96,10 @@ namespace UnityEngine.UIElements
         {
             start = clock.ElapsedMilliseconds;
             lastRun = -1;
-            List();
+            Enlist();
         }
 
-        private void List()
+        private void Enlist()
         {
             if (listed) return;
             listed = true;
