@@ -147,7 +147,7 @@ SELECT b.id, b.batch_no, b.expiry_date, b.qty, b.loose_qty, b.mrp_paise, b.cost_
                 totals.StockMrpPaise += medicine.StockMrpPaise;
                 totals.ExpiredUnits += medicine.ExpiredStock;
                 totals.ExpiredCostPaise += medicine.ExpiredCostPaise;
-                if (medicine.Status != StockStatus.Out && !medicine.NeverStocked) totals.LowStock++;
+                if (medicine.Status == StockStatus.Low && !medicine.NeverStocked) totals.LowStock++;
             }
             return totals;
         }

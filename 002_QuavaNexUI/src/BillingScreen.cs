@@ -400,10 +400,10 @@ namespace QuavaNex.UI
             form.Input("bill_discount_pct").RegisterValueChangedCallback(evt => { draft.BillDiscount = evt.newValue; Recompute(); });
             side.Add(Ui.El("totals",
                 TotalRow("items", "Items"),
-                TotalRow("gross", "MRP value"),
+                TotalRow("gross", "Gross (MRP)"),
                 TotalRow("discount", "Discount"),
                 TotalRow("taxable", "Taxable value"),
-                TotalRow("gst", "GST"),
+                TotalRow("gst", "GST (included)"),
                 TotalRow("round", "Round off"),
                 TotalRow("total", "Total")));
             side.Add(Ui.El("row gap mt", printButton, saveButton));

@@ -433,7 +433,7 @@ namespace QuavaNex.UI
             string t = (text ?? "").Trim().ToLowerInvariant();
             if (t.Length >= 8)   // looks like a barcode
             {
-                SearchResult scanned = Services.Inventory.ByBarcode(t);
+                SearchResult scanned = Services.Inventory.ByBarcode((text ?? "").Trim());
                 // The scanned medicine must also be in the loaded list; if not, the normal text
                 // match below runs.
                 Medicine exact = scanned == null ? null : medicines.Find(delegate(Medicine m) { return m.Id == scanned.Medicine.Id; });

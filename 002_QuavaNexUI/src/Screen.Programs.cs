@@ -125,7 +125,7 @@ namespace QuavaNex.UI
         /// Any other value, null included, falls to the default, since a switch on a null string
         /// matches no case.
         /// </summary>
-        static string StateName(string state)
+        internal static string StateName(string state)
         {
             switch (state)
             {

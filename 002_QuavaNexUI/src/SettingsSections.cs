@@ -593,7 +593,7 @@ namespace QuavaNex.UI
                 {
                     bool free = status.Billing == "free" || status.LicenceStatus == "free";
                     body.Add(Ui.El("kv kv--4",
-                        Ui.KeyValue("LICENCE", StateName(status.LicenceStatus)),
+                        Ui.KeyValue("LICENCE", SubscriptionScreen.StateName(status.LicenceStatus)),
                         Ui.KeyValue("PLAN", free ? "Free" : status.Plan),
                         Ui.KeyValue("VALID UNTIL", free ? "No end" : status.ValidUntil.Length > 0
                             ? Dates.Pretty(status.ValidUntil) + (status.DaysLeft > 0 ? " (" + Fmt.Count(status.DaysLeft, "day") + " left)" : "") : ""),
@@ -617,20 +617,6 @@ namespace QuavaNex.UI
             render();
             card.Add(body);
             return card;
-        }
-
-        /// <summary>The licence state as the owner reads it.</summary>
-        static string StateName(string state)
-        {
-            switch (state)
-            {
-                case "active": return "Active";
-                case "trial": return "Free trial";
-                case "expired": return "Ended";
-                case "suspended": return "On hold";
-                case "free": return "Free";
-                default: return "Not known yet";
-            }
         }
 
         /// <summary>"Software updates": where QuavaNex looks for new versions and whether it installs

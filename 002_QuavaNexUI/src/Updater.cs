@@ -198,7 +198,7 @@ namespace QuavaNex.UI
         }
 
         /// <summary>
-        /// Downloads the installer when its address is https, otherwise copies it from the given path.
+        /// Downloads the installer when its address is a web address (https, or http on this computer), otherwise copies it from the given path.
         /// Then it checks the file against the update's SHA-256, starts it and closes QuavaNex.
         /// </summary>
         /// <param name="quiet">starts the installer with "/S /LAUNCH".</param>
@@ -242,7 +242,8 @@ namespace QuavaNex.UI
             };
             try
             {
-                if (notice.InstallerUrl.StartsWith("https://", System.StringComparison.OrdinalIgnoreCase))
+                if (notice.InstallerUrl.StartsWith("https://", System.StringComparison.OrdinalIgnoreCase)
+                    || notice.InstallerUrl.StartsWith("http://", System.StringComparison.OrdinalIgnoreCase))
                     Download(notice.InstallerUrl, target, status, checkedAndReady, fail);
                 else
                 {

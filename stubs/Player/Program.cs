@@ -7,9 +7,11 @@
  *   show                     the screen as indented text
  *   click <text>             presses the button (or clickable element) with that text
  *   fill <label> = <value>   sets the field with that label
- *   key <KeyCode name>       sends a key press to the focused element
+ *   key [ctrl+]<KeyCode name> sends a key press (with Ctrl held) to the focused element
  *   go <url>                 opens a screen through the program's router
- *   wait <seconds>           lets frames run that long before the next command
+ *   wait <seconds>           lets frames run that long before the next command (a frame in
+ *                            which the program was busy counts a quarter second at most, so the
+ *                            wait is time the program was running, not stalled)
  *   quit                     Application.Quit(0)
  * The end of standard input is not a quit. While the program shows a file dialog, the next line
  * typed is the dialog's answer instead (see HostDesktop.FileDialog); in a script, a dialog the
@@ -35,13 +37,15 @@ namespace QuavaNex.Player
             EngineLoop.Boot(args);
             var clock = Stopwatch.StartNew();
             int nextCommandFrame = 2;
-            double resumeAt = 0;
+            double waitLeft = 0, lastFrameStart = 0;
             while (true)
             {
                 double frameStart = clock.Elapsed.TotalSeconds;
-                if (EngineLoop.FrameCount >= nextCommandFrame && frameStart >= resumeAt && ConsoleInput.TryTake(out var line))
+                waitLeft -= Math.Min(frameStart - lastFrameStart, LongestFrame);
+                lastFrameStart = frameStart;
+                if (EngineLoop.FrameCount >= nextCommandFrame && waitLeft <= 0 && ConsoleInput.TryTake(out var line))
                 {
-                    resumeAt = Run(line.Trim(), frameStart);
+                    waitLeft = Run(line.Trim());
                     nextCommandFrame = EngineLoop.FrameCount + 2;
                 }
                 EngineLoop.RunFrame();
@@ -51,11 +55,13 @@ namespace QuavaNex.Player
             }
         }
 
-        /// <summary>Runs one typed command; returns the time (on the frame clock) before which no
-        /// other command is taken.</summary>
-        static double Run(string line, double now)
+        /// <summary>The most one frame counts towards a wait, in seconds.</summary>
+        const double LongestFrame = 0.25;
+
+        /// <summary>Runs one typed command; returns the seconds to wait before the next one.</summary>
+        static double Run(string line)
         {
-            if (line.Length == 0) return now;
+            if (line.Length == 0) return 0;
             int space = line.IndexOf(' ');
             string verb = space < 0 ? line : line.Substring(0, space);
             string rest = space < 0 ? "" : line.Substring(space + 1).Trim();
@@ -75,14 +81,16 @@ namespace QuavaNex.Player
                         else Report(ScreenText.Fill(rest.Substring(0, equals).Trim(), rest.Substring(equals + 1).Trim()));
                         break;
                     case "key":
-                        if (Enum.TryParse(rest, true, out KeyCode key) && Enum.IsDefined(key)) Report(ScreenText.Key(key));
+                        bool ctrl = rest.StartsWith("ctrl+", StringComparison.OrdinalIgnoreCase);
+                        if (ctrl) rest = rest.Substring(5);
+                        if (Enum.TryParse(rest, true, out KeyCode key) && Enum.IsDefined(key)) Report(ScreenText.Key(key, ctrl ? EventModifiers.Control : EventModifiers.None));
                         else Report("no key \"" + rest + "\"");
                         break;
                     case "go":
                         QuavaNex.UI.Nav.Go(rest);
                         break;
                     case "wait":
-                        if (double.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds) && seconds >= 0) return now + seconds;
+                        if (double.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds) && seconds >= 0) return seconds;
                         Report("wait needs a number of seconds");
                         break;
                     case "quit":
@@ -97,7 +105,7 @@ namespace QuavaNex.Player
             {
                 UnityEngine.Debug.LogException(ex);
             }
-            return now;
+            return 0;
         }
 
         /// <summary>Prints a command's error, if any.</summary>

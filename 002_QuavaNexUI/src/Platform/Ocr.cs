@@ -70,6 +70,9 @@ namespace QuavaNex.Platform
                 UseShellExecute = false,
                 CreateNoWindow = true
             };
+            // One thread: tesseract's OpenMP threads spin while they wait, and on a busy computer
+            // that turns a half-second reading into minutes.
+            start.Environment["OMP_THREAD_LIMIT"] = "1";
             start.ArgumentList.Add(photoPath);
             start.ArgumentList.Add("stdout");
             start.ArgumentList.Add("tsv");

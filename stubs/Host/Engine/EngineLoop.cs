@@ -60,8 +60,9 @@ namespace UnityEngine
             _ = Time.realtimeSinceStartup;
             foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "QuavaNex*.dll"))
             {
+                // A file that is not one of the program's own assemblies (not in its deps) is left out.
                 try { Assembly.Load(new AssemblyName(Path.GetFileNameWithoutExtension(file))); }
-                catch (Exception ex) { Debug.LogWarning("Could not load " + file + ": " + ex.Message); }
+                catch (Exception ex) when (ex is FileNotFoundException || ex is FileLoadException || ex is BadImageFormatException) { }
             }
             var assemblies = AppDomain.CurrentDomain.GetAssemblies()
                 .Where(a => a.GetName().Name.StartsWith("QuavaNex", StringComparison.Ordinal))

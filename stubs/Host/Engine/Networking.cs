@@ -155,7 +155,9 @@ namespace UnityEngine.Networking
             }
             catch (Exception ex)
             {
-                downloadHandler?.End(false);
+                // The failure is reported as it is, even when closing the handler fails too.
+                try { downloadHandler?.End(false); }
+                catch (Exception ex2) when (ex2 is IOException || ex2 is UnauthorizedAccessException) { }
                 if (writing) return (Result.DataProcessingError, status, ex.Message);
                 if (timer.IsCancellationRequested && !abort.IsCancellationRequested) return (Result.ConnectionError, status, "Request timeout");
                 if (abort.IsCancellationRequested) return (Result.ConnectionError, status, "Request aborted");

@@ -54,8 +54,17 @@ namespace UnityEngine.UIElements
         public Button()
         {
             focusable = true;
-            RegisterCallback<NavigationSubmitEvent>(e => clicked?.Invoke());
-            RegisterCallback<ClickEvent>(e => clicked?.Invoke());
+            RegisterCallback<NavigationSubmitEvent>(Press);
+            RegisterCallback<ClickEvent>(Press);
+        }
+
+        /// <summary>Raises clicked when this is the innermost button around the event's target,
+        /// so a button inside a button is pressed alone.</summary>
+        private void Press(EventBase e)
+        {
+            var inner = e.target as VisualElement;
+            while (inner != null && !(inner is Button)) inner = inner.hierarchyParent;
+            if (inner == this) clicked?.Invoke();
         }
     }
 

@@ -90,8 +90,10 @@ namespace UnityEngine.UIElements
     /// <summary>One panel: a tree of elements on the screen, with its focus.</summary>
     internal sealed class Panel : IPanel
     {
-        /// <summary>Screen size in pixels.</summary>
+        /// <summary>Screen width in pixels.</summary>
         internal const float ScreenWidth = 1366f;
+
+        /// <summary>Screen height in pixels.</summary>
         internal const float ScreenHeight = 768f;
 
         /// <summary>Height of one line of text, in panel units.</summary>
@@ -106,6 +108,7 @@ namespace UnityEngine.UIElements
         /// <summary>The panel's focus.</summary>
         internal readonly FocusController focus = new FocusController();
 
+        /// <summary>The panel's top element; documents' roots are its children.</summary>
         public VisualElement visualTree { get; }
 
         private Panel(PanelSettings settings)

@@ -49,8 +49,12 @@ namespace UnityEngine.UIElements
         {
             var found = new List<KeyValuePair<string, VisualElement>>();
             foreach (var panel in Panel.All) Clickables(panel.visualTree, found);
-            var match = Pick(found.Where(f => f.Value.enabledInHierarchy).ToList(), text ?? "");
+            // An open dialog is on top of the page: its buttons are the ones a click reaches first.
+            var top = found.Where(f => InTopDialog(f.Value)).ToList();
+            var match = Pick(top.Where(f => f.Value.enabledInHierarchy).ToList(), text ?? "")
+                     ?? Pick(found.Where(f => f.Value.enabledInHierarchy).ToList(), text ?? "") ?? FieldButton(text ?? "");
             if (match == null) return Pick(found, text ?? "") != null ? $"button \"{text}\" is disabled" : $"no button \"{text}\"";
+            match.Focus();
             if (match is Button)
             {
                 using (var press = NavigationSubmitEvent.GetPooled())
@@ -68,6 +72,16 @@ namespace UnityEngine.UIElements
                 }
             }
             return null;
+        }
+
+        /// <summary>The first shown, enabled button in the field with the label, for a button told
+        /// apart only by its field's label (two "Choose photo" buttons); null for none.</summary>
+        private static VisualElement FieldButton(string label)
+        {
+            var fields = new List<KeyValuePair<string, VisualElement>>();
+            foreach (var panel in Panel.All) Fields(panel.visualTree, null, fields);
+            var field = Pick(fields, label);
+            return field == null ? null : Shown(field).OfType<Button>().FirstOrDefault(b => b.enabledInHierarchy);
         }
 
         /// <summary>
@@ -123,15 +137,18 @@ namespace UnityEngine.UIElements
         /// focused element (a focused button is pressed), as the runtime's navigation does. Null,
         /// or what went wrong.
         /// </summary>
-        public static string Key(KeyCode key)
+        public static string Key(KeyCode key, EventModifiers modifiers = EventModifiers.None)
         {
             var panel = Panel.All.FirstOrDefault(p => p.focus.focusedElement != null) ?? Panel.All.FirstOrDefault();
             if (panel == null) return "no screen";
             var focused = panel.focus.focusedElement as VisualElement;
             var target = focused ?? panel.visualTree;
+            // With nothing focused the key goes to the top of what the program shows: down from the
+            // panel's root while there is one child only.
+            while (focused == null && target.hierarchyChildren.Count() == 1) target = target.hierarchyChildren.First();
             char c = key == KeyCode.Return || key == KeyCode.KeypadEnter ? '\n' : key == KeyCode.Space ? ' ' : '\0';
             bool handled;
-            using (var down = KeyDownEvent.GetPooled(c, key, EventModifiers.None))
+            using (var down = KeyDownEvent.GetPooled(c, key, modifiers))
             {
                 down.target = target;
                 target.SendEvent(down);
@@ -153,7 +170,7 @@ namespace UnityEngine.UIElements
         {
             var lines = new List<Line>();
             if (element.Hidden) return lines;
-            if (element is Label skipped && (skipped.ClassListContains("field__label") || skipped.ClassListContains("icon"))) return lines;
+            if (element is Label skipped && ((skipped.ClassListContains("field__label") && fieldLabel != null) || skipped.ClassListContains("icon"))) return lines;
             string own = Own(element, fieldLabel, focus);
             if (own != null)
             {
@@ -161,7 +178,7 @@ namespace UnityEngine.UIElements
                 return lines;
             }
             if (element.ClassListContains("field"))
-                fieldLabel = element.Q<Label>(className: "field__label")?.text ?? fieldLabel;
+                fieldLabel = Shown(element).Any(e => e is BaseField<string> || e is BaseField<bool>) ? OwnLabel(element)?.text ?? fieldLabel : null;
             var parts = new List<List<Line>>();
             foreach (var child in element.hierarchyChildren)
             {
@@ -189,7 +206,8 @@ namespace UnityEngine.UIElements
                     return $"[Button] {ButtonText(button)}{state}";
                 case TextField box:
                     string text = box.isPasswordField ? new string('•', box.value.Length) : box.value.Replace("\n", "\\n");
-                    if (text.Length == 0 && !string.IsNullOrEmpty(box.placeholder)) text = $"({box.placeholder})";
+                    if (named.Length == 0 && !string.IsNullOrEmpty(box.placeholder)) named = $" \"{box.placeholder}\"";
+                    else if (text.Length == 0 && !string.IsNullOrEmpty(box.placeholder)) text = $"({box.placeholder})";
                     return $"TextField{named} = {text}{state}";
                 case Toggle toggle:
                     string caption = string.IsNullOrEmpty(toggle.text) ? fieldLabel : toggle.text;
@@ -202,7 +220,7 @@ namespace UnityEngine.UIElements
                 case Image _:
                     return "";
             }
-            if (Clickable(element)) return $"[Link] {Words(element)}{state}";
+            if (Clickable(element)) return $"[Link] {LinkText(element)}{state}";
             return null;
         }
 
@@ -214,12 +232,26 @@ namespace UnityEngine.UIElements
         }
 
         /// <summary>A button's wording: its own text, else its btn__text or nav__label label,
-        /// else the words of its labels.</summary>
+        /// else the words of its labels, else (for an icon) its tooltip, name or classes in
+        /// brackets.</summary>
         private static string ButtonText(Button button)
         {
             if (!string.IsNullOrEmpty(button.text)) return button.text;
             var label = button.Q<Label>(className: "btn__text") ?? button.Q<Label>(className: "nav__label");
-            return label != null && !label.Hidden ? label.text : Words(button);
+            if (label != null && !label.Hidden) return label.text;
+            string words = Words(button);
+            if (words.Length > 0) return words;
+            return $"({button.tooltip ?? button.name ?? string.Join(" ", button.classList)})";
+        }
+
+        /// <summary>A clickable element's wording: the words of its labels, or for one without
+        /// any (a picture) its name or first class in brackets.</summary>
+        private static string LinkText(VisualElement element)
+        {
+            string words = Words(element);
+            if (words.Length > 0) return words;
+            string what = element.name ?? element.classList.FirstOrDefault();
+            return what == null ? "" : $"({what})";
         }
 
         /// <summary>The shown labels' texts inside the element, joined.</summary>
@@ -252,7 +284,7 @@ namespace UnityEngine.UIElements
             if (element is BaseField<string> || element is BaseField<bool>) return;
             if (Clickable(element))
             {
-                found.Add(new KeyValuePair<string, VisualElement>(Words(element), element));
+                found.Add(new KeyValuePair<string, VisualElement>(LinkText(element), element));
                 return;
             }
             foreach (var child in element.hierarchyChildren) Clickables(child, found);
@@ -265,7 +297,7 @@ namespace UnityEngine.UIElements
             if (element.Hidden) return;
             if (element.ClassListContains("field"))
             {
-                var label = element.Q<Label>(className: "field__label");
+                var label = OwnLabel(element);
                 if (label != null)
                 {
                     found.Add(new KeyValuePair<string, VisualElement>(label.text, element));
@@ -277,6 +309,20 @@ namespace UnityEngine.UIElements
             if (element is TextField box && fieldLabel == null && !string.IsNullOrEmpty(box.placeholder))
                 found.Add(new KeyValuePair<string, VisualElement>(box.placeholder, box));
             foreach (var child in element.hierarchyChildren) Fields(child, fieldLabel, found);
+        }
+
+        /// <summary>A field's own label: a field__label child of its own, not one of a field inside it.</summary>
+        private static Label OwnLabel(VisualElement field)
+        {
+            return field.hierarchyChildren.OfType<Label>().FirstOrDefault(l => l.ClassListContains("field__label"));
+        }
+
+        /// <summary>Whether the element is inside the last open dialog's scrim.</summary>
+        private static bool InTopDialog(VisualElement element)
+        {
+            var scrims = new List<VisualElement>();
+            foreach (var panel in Panel.All) scrims.AddRange(Shown(panel.visualTree).Where(e => e.ClassListContains("scrim")));
+            return scrims.Count > 0 && scrims[scrims.Count - 1].Contains(element);
         }
 
         /// <summary>The element of the best match for the text, or null.</summary>

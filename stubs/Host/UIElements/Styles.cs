@@ -65,16 +65,19 @@ namespace UnityEngine.UIElements
         /// <summary>Whether a length is set (not cleared).</summary>
         internal bool IsSet => keyword == StyleKeyword.Undefined;
 
+        /// <summary>The float as a StyleLength.</summary>
         public static implicit operator StyleLength(float v)
         {
             return new StyleLength { value = new Length { value = v } };
         }
 
+        /// <summary>The Length as a StyleLength.</summary>
         public static implicit operator StyleLength(Length v)
         {
             return new StyleLength { value = v };
         }
 
+        /// <summary>The StyleKeyword as a StyleLength.</summary>
         public static implicit operator StyleLength(StyleKeyword keyword)
         {
             return new StyleLength { keyword = keyword };
@@ -90,6 +93,7 @@ namespace UnityEngine.UIElements
         /// <summary>Whether a number is set (not cleared).</summary>
         internal bool IsSet => keyword == StyleKeyword.Undefined;
 
+        /// <summary>The float as a StyleFloat.</summary>
         public static implicit operator StyleFloat(float v)
         {
             return new StyleFloat { value = v };
@@ -105,16 +109,19 @@ namespace UnityEngine.UIElements
         /// <summary>Whether a value is set (not cleared).</summary>
         internal bool IsSet => keyword == StyleKeyword.Undefined;
 
+        /// <summary>The enum value as an inline value.</summary>
         public static implicit operator StyleEnum<T>(T v)
         {
             return new StyleEnum<T> { value = v };
         }
 
+        /// <summary>Equal when both keyword and value are.</summary>
         public static bool operator ==(StyleEnum<T> lhs, StyleEnum<T> rhs)
         {
             return lhs.keyword == rhs.keyword && lhs.value.Equals(rhs.value);
         }
 
+        /// <summary>Not equal in keyword or value.</summary>
         public static bool operator !=(StyleEnum<T> lhs, StyleEnum<T> rhs)
         {
             return !(lhs == rhs);
@@ -212,6 +219,7 @@ namespace UnityEngine.UIElements
     {
         internal Rotate value;
 
+        /// <summary>The Rotate as a StyleRotate.</summary>
         public static implicit operator StyleRotate(Rotate v)
         {
             return new StyleRotate { value = v };
@@ -221,28 +229,46 @@ namespace UnityEngine.UIElements
     /// <summary>The inline style of an element: the values code set on it directly.</summary>
     public interface IStyle
     {
+        /// <summary>Whether the element is laid out and shown.</summary>
         StyleEnum<DisplayStyle> display { get; set; }
+        /// <summary>The width.</summary>
         StyleLength width { get; set; }
+        /// <summary>The height.</summary>
         StyleLength height { get; set; }
+        /// <summary>The distance from the parent's left edge (positioned elements).</summary>
         StyleLength left { get; set; }
+        /// <summary>The distance from the parent's right edge (positioned elements).</summary>
         StyleLength right { get; set; }
+        /// <summary>Space left of the element.</summary>
         StyleLength marginLeft { get; set; }
+        /// <summary>Space below the element.</summary>
         StyleLength marginBottom { get; set; }
+        /// <summary>The size along the main axis before growing or shrinking.</summary>
         StyleLength flexBasis { get; set; }
+        /// <summary>How much of the spare room the element takes.</summary>
         StyleFloat flexGrow { get; set; }
+        /// <summary>How much the element gives up when room is short.</summary>
         StyleFloat flexShrink { get; set; }
+        /// <summary>How the children are aligned across.</summary>
         StyleEnum<Align> alignItems { get; set; }
+        /// <summary>How the element is aligned across its parent.</summary>
         StyleEnum<Align> alignSelf { get; set; }
+        /// <summary>The background image.</summary>
         StyleBackground backgroundImage { get; set; }
+        /// <summary>How the background image is sized.</summary>
         StyleBackgroundSize backgroundSize { get; set; }
+        /// <summary>The font.</summary>
         StyleFontDefinition unityFontDefinition { get; set; }
+        /// <summary>The rotation.</summary>
         StyleRotate rotate { get; set; }
     }
 
     /// <summary>The style values in force after styling and layout.</summary>
     public interface IResolvedStyle
     {
+        /// <summary>Shown (Flex) or left out (None), from the inline display.</summary>
         DisplayStyle display { get; }
+        /// <summary>The width from the last layout.</summary>
         float width { get; }
     }
 

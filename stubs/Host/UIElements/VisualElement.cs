@@ -114,7 +114,7 @@ namespace UnityEngine.UIElements
     public class VisualElement : Focusable, IResolvedStyle
     {
         private readonly List<VisualElement> children = new List<VisualElement>();
-        private readonly HashSet<string> classes = new HashSet<string>();
+        private readonly List<string> classes = new List<string>();
         private readonly InlineStyle inlineStyle = new InlineStyle();
         private bool enabledSelf = true;
         private Scheduler scheduler;
@@ -283,7 +283,7 @@ namespace UnityEngine.UIElements
         /// <summary>Adds a style class.</summary>
         public void AddToClassList(string className)
         {
-            if (!string.IsNullOrEmpty(className)) classes.Add(className);
+            if (!string.IsNullOrEmpty(className) && !classes.Contains(className)) classes.Add(className);
         }
 
         /// <summary>Removes a style class.</summary>
@@ -328,6 +328,9 @@ namespace UnityEngine.UIElements
 
         /// <summary>The element that takes the focus for this one (a text field's inner input).</summary>
         internal virtual VisualElement FocusTarget => this;
+
+        /// <summary>The style classes, in the order they were added.</summary>
+        internal List<string> classList => classes;
 
         /// <summary>The children in the full hierarchy.</summary>
         internal List<VisualElement> hierarchyChildren => children;

@@ -1,17 +1,14 @@
 /*
  * The owner's settings sections (SettingsSections) as a user works them on the player: the owner
  * of the demo store logs in, opens one section of Settings and does its job there; the test then
- * opens the store the run left (or asks the running program) to see that the job was done.
+ * reads what the program showed, or opens the store the run left, to see that the job was done.
  */
 using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
 using QuavaNex.CloudStandIn;
 using QuavaNex.Core;
 using Xunit;
@@ -30,6 +27,14 @@ namespace QuavaNex.Tests
                 "click Log in", "wait 2", "go /settings?section=" + section, "wait 1",
             };
             return PlayerRun.Run(home, args, start.Concat(commands).ToArray());
+        }
+
+        /// <summary>A loopback port nobody is listening on.</summary>
+        static int FreePort()
+        {
+            using var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            return ((IPEndPoint)probe.LocalEndpoint).Port;
         }
 
         [Fact]
@@ -70,19 +75,15 @@ namespace QuavaNex.Tests
         }
 
         [Fact]
-        public void SharingGivesACodeTheBrowserLinkAnswersAndRequestsGoElsewhere()
+        public void SharingGivesACodeTheBrowserLinkItsAddressAndRequestsGoElsewhere()
         {
-            Task<PlayerRun> running = Task.Run(() => InSection(null, "-demo", "Other computers in this store",
+            // -lanServe and -webServe keep both servers on this computer's loopback address, whatever
+            // the switches ask for.
+            var run = InSection(null, "-demo -lanServe " + FreePort() + " -lanCode TEST-CODE-0000 -webServe " + FreePort(), "Other computers in this store",
                 "fill Let other computers in the shop use this store = on", "fill Open QuavaNex in a phone's or tablet's browser = on",
-                "fill Show customer requests on the other computers too = on", "wait 1", "show", "wait 15"));
-            // The browser link's port is the one a new computer's settings give it.
-            using var web = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
-            string state = null;
-            for (DateTime until = DateTime.UtcNow.AddSeconds(40); state == null && DateTime.UtcNow < until && !running.IsCompleted; Thread.Sleep(250))
-                try { state = web.GetStringAsync("http://127.0.0.1:47816/api/state").Result; } catch (AggregateException) { }
-            var run = running.Result;
-            Assert.Contains("\"store\":\"Das Medicos\"", state ?? run.Output);
+                "fill Show customer requests on the other computers too = on", "wait 1", "show");
             Assert.Matches(@"CONNECTION CODE\s+Label: [A-Z2-9]{4}-[A-Z2-9]{4}-[A-Z2-9]{4}\s", run.Output);
+            Assert.Contains("[Button] Try it on this computer", run.Output);
             using var store = run.OpenStore();
             Assert.True(store.Requests.OnOtherComputers);
         }
@@ -129,8 +130,7 @@ namespace QuavaNex.Tests
         [Fact]
         public void TheCloudCardShowsTheCloudsRefusal()
         {
-            int port;
-            using (var probe = new TcpListener(IPAddress.Loopback, 0)) { probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; }
+            int port = FreePort();
             using var cloud = new CloudServer(port);
             var run = InSection(null, "-demo -cloud http://127.0.0.1:" + port, "QuavaNex cloud", "click Try now", "wait 3", "show");
             Assert.Contains(CloudServer.JoinRefused, run.Output);
@@ -151,9 +151,9 @@ namespace QuavaNex.Tests
         [Fact]
         public void EraseRefusesAWrongPasswordAndWithTheRightOneEmptiesTheStoreKeepingACopy()
         {
-            // Seeded here, not with -demo, which would put the demo store back when the services reopen.
-            string home = PlayerRun.NewHome();
-            DemoData.Seed(Path.Combine(home, ".local", "share", "QuavaNex"));
+            // The demo store is put in place by a first run: with -demo, the second run would put it
+            // back when the services reopen after the erase.
+            string home = PlayerRun.Run(null, "-demo", "wait 1").Home;
             var run = InSection(home, "", "Erase this store", "click Erase everything…", "wait 1",
                 "fill Your password = not-the-password", "click Erase everything", "wait 1", "show",
                 "fill Your password = " + DemoData.DemoPassword, "click Erase everything", "wait 3");

@@ -24,7 +24,7 @@ namespace QuavaNex.Tests
         {
             int port;
             using (var probe = new TcpListener(IPAddress.Loopback, 0)) { probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; }
-            Task<PlayerRun> run = Task.Run(() => PlayerRun.Run(null, "-demo -webServe " + port, "wait 25"));
+            Task<PlayerRun> run = Task.Run(() => PlayerRun.Run(null, "-demo -webServe " + port, "wait 18"));
             string address = "http://127.0.0.1:" + port;
             using var web = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { Timeout = TimeSpan.FromSeconds(10) };
             HttpResponseMessage page = null;
