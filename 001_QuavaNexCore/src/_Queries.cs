@@ -504,7 +504,7 @@ namespace QuavaNex.Core
             // A known schedule is kept as written. Other text is replaced only when
             // CatalogueService.ScheduleOf recognises it, and otherwise left for ParseMedicine to
             // refuse.
-            if (IsPlaceholder(schedule))
+            if (IsPlaceholder(schedule) && Array.FindIndex(Schedules, each => string.Equals(each, schedule, StringComparison.OrdinalIgnoreCase)) < 0)
             {
                 schedule = "";
             }

@@ -42,7 +42,7 @@ namespace QuavaNex.Tests
         /// <summary>Two products with a batch each, as a spreadsheet program writes them.</summary>
         internal static readonly string[][] TwoProducts =
         {
-            new[] { "Zerodol SP", "Aceclofenac 100 mg + Paracetamol 325 mg + Serratiopeptidase 15 mg", "Ipca", "Tablet", "Strip of 10", "Medicine", "Schedule H", "12", "3004", "10", "B2", "No", "ZS2401", "2027-10", "40", "118.50", "84.00" },
+            new[] { "Zerodol SP", "Aceclofenac 100 mg + Paracetamol 325 mg + Serratiopeptidase 15 mg", "Ipca", "Tablet", "Strip of 10", "Medicine", "H", "12", "3004", "10", "B2", "No", "ZS2401", "2027-10", "40", "118.50", "84.00" },
             new[] { "Limcee 500", "Vitamin C 500 mg", "Abbott", "Tablet", "Strip of 15", "Medicine", "OTC", "12", "2936", "10", "C4", "Yes", "LC7710", "Aug-2027", "25", "26.00", "18.00" },
         };
 

@@ -1,10 +1,12 @@
 /*
  * The medicine jobs as a user does them on the player, on the demo store: adding a medicine from
- * the medicine list with its shelf and barcode and editing it, writing stock off and deleting an
- * unbilled medicine, entering the batch details of imported stock, and restocking by hand with a
- * scanned barcode and the compulsory fields the owner chose. The store the run left is then opened
- * to see that each job was done. JobsDemo makes the demo store before the player starts on it, so
- * a test can read its ids and put in what the job needs first.
+ * the medicine list with its shelf and barcode, editing it and finding it in the list by that
+ * barcode, writing stock off and deleting an unbilled medicine, entering the batch details of
+ * imported stock, and restocking by hand with a scanned barcode and the compulsory fields the
+ * owner chose. The store the run left is then opened to see that each job was done. JobsDemo
+ * makes the demo store before the player starts on it, so a test can read its ids and put in what
+ * the job needs first. Then the rules these jobs rest on: a billed medicine is only hidden, and a
+ * batch number on file takes more stock only with its own expiry.
  */
 using System;
 using System.IO;
@@ -23,11 +25,14 @@ namespace QuavaNex.Tests
             var run = PlayerRun.Run(home, "-demo", JobsDemo.LoggedIn(
                 "go /inventory/medicines/new", "wait 1", "fill Medicine name = Amox", "wait 0.8", "click Almox 500", "wait 0.3",
                 "fill Pack size = Strip of 10", "fill Rack / shelf = Shelf 2", "fill Barcode = 8901234567894", "click Add medicine", "wait 1",
-                "click Edit", "wait 1", "fill Reorder level = 15", "click Save changes", "wait 1"));
+                "click Edit", "wait 1", "fill Reorder level = 15", "click Save changes", "wait 1",
+                "go /inventory/medicines", "wait 1", "fill Search by name = 8901234567894", "wait 0.5", "show"));
             using var store = JobsDemo.Open(home);
             var added = store.Inventory.ListMedicines().Single(m => m.Name == "Almox 500");
             Assert.True(added.Manufacturer == "Alkem" && added.Form == "Capsule" && added.UnitsPerPack == 10, run.Output);
             Assert.Equal(("Shelf 2", "8901234567894", 15), (added.Rack, added.Barcode, added.ReorderLevel));
+            Assert.Contains("in stock  ·  1 match", run.Output);
+            Assert.Contains("Label: Almox 500\n", run.Output);
         }
 
         [Fact]
@@ -41,7 +46,8 @@ namespace QuavaNex.Tests
                 batch = app.Inventory.GetMedicine(dolo).Batches.First(b => b.Qty > 2);
                 spare = app.Inventory.CreateMedicine(new MedicineInput { Name = "Zeta Cold 10", Pack = "Strip of 10" });
             });
-            // Enter in the dialog writes off, as its button does; the delete confirmation takes Enter on its focused button.
+            // Enter in the dialog writes off, as its button does; the delete confirmation takes Enter
+            // on its focused button.
             var run = PlayerRun.Run(home, "-demo", JobsDemo.LoggedIn(
                 "go /inventory/medicines/" + dolo, "wait 1", "click Write off", "wait 0.5",
                 "fill Units to write off = 2", "fill Reason = Damaged strip", "key Return", "wait 1",
@@ -79,7 +85,8 @@ namespace QuavaNex.Tests
                 app.Inventory.SetBarcode(dolo, "MNR4471A2B");
                 app.Inventory.SetRestockRequired(new[] { "batch_no", "expiry", "invoice_no" });
             });
-            // A scanner types the code (a Code 128 one, letters and all) into the search box; the medicine is picked at once.
+            // A scanner types the code (a Code 128 one, letters and all) into the search box; the
+            // medicine is picked at once.
             var run = PlayerRun.Run(home, "-demo", JobsDemo.LoggedIn(
                 "go /inventory/restock", "wait 1", "fill Type a medicine name = MNR4471A2B", "wait 0.5",
                 "fill Batch number = dx90", "fill Expiry (month / year) = 06/2030", "fill Quantity received = 40",
