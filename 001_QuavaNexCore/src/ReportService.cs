@@ -2016,6 +2016,10 @@ namespace QuavaNex.Core
                 visits.Clear();
             }
 
+            // A line sold by the pack stores 1 unit per pack, so its pack size comes from the medicine.
+            var packSize = new Dictionary<long, int>();
+            foreach (Row row in app.Db.Query("SELECT id, units_per_pack FROM medicines")) packSize[row.Long("id")] = row.Int("units_per_pack");
+
             // Ordered by customer, medicine and time, so each pair's visits arrive together and in
             // order. The join to customers leaves out bills with no matching customer.
             foreach (Row row in app.Db.Query(
@@ -2036,7 +2040,7 @@ namespace QuavaNex.Core
                 }
                 last = row;
                 // A units_per_pack below 1 is treated as 1.
-                int perPack = Math.Max(1, row.Int("units_per_pack"));
+                int perPack = Math.Max(1, row.Bool("sold_loose") ? row.Int("units_per_pack") : packSize.GetValueOrDefault(row.Long("medicine_id"), 1));
                 bool loose = row.Bool("sold_loose");
                 // Everything is turned into units: 2 packs of 10 make 20 units, and 15 loose make
                 // 15.

@@ -62,7 +62,7 @@ namespace QuavaNex.Core
                 throw check.Fail("version", "Version must look like 1.3.0.", ErrorKind.Invalid);
             string notes = check.Text("notes", "What is new", input.Notes, false, 2000);
             string url = check.Text("installer_url", "Installer", input.InstallerUrl, true, 500);
-            if (!(url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) || Path.IsPathRooted(url))
+            if (!(url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) || IsFeedAddress(url) || Path.IsPathRooted(url))
                 || !url.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                 throw check.Fail("installer_url", "The installer must be an https address or a full path, ending in .exe.",
                                  ErrorKind.Invalid);

@@ -75,5 +75,22 @@ namespace QuavaNex.Tests
             Assert.StartsWith("https://wa.me/91" + rows[0].Mobile + "?text=Namaste%20", link);
             Assert.All(rows.FindAll(r => r.CustomerId == rows[0].CustomerId), r => Assert.Contains(System.Uri.EscapeDataString(r.MedicineName), link));
         }
+
+        [Fact]
+        public void WithCounsellingOnTheBillARefillIsDueWhenTheTabletsTakenHomeRunOut()
+        {
+            // Nabanita Deka bought Paracip 500 last month; today two strips of ten, two a day.
+            string[] add = { "fill Type a medicine = Paracip 500", "wait 1", "key Return", "wait 1" };
+            var run = Counter.Run(null, new[] { "go /billing", "wait 1" }.Concat(add).Concat(add).Concat(new[]
+            {
+                "click Add patient counselling", "wait 1", "fill How many times * = Twice a day",
+                "fill Mobile number * = 9859011224", "fill Customer / patient name * = Nabanita Deka", "click Save without printing", "wait 2",
+            }).ToArray());
+            using var store = Counter.Store(run);
+            bool paracip(RefillRow r) => r.Mobile == "9859011224" && r.MedicineName == "Paracip 500";
+            var row = store.Reports.Refills(14).Find(paracip);
+            Assert.True(row != null && row.DaysLeft == 10 && row.Basis == "twice a day, 20 bought", run.Output);
+            Assert.DoesNotContain(store.Reports.Refills(7), paracip);
+        }
     }
 }
