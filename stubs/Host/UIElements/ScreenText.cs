@@ -220,15 +220,22 @@ namespace UnityEngine.UIElements
                 case Image _:
                     return "";
             }
-            if (Clickable(element)) return $"[Link] {LinkText(element)}{state}";
+            if (Clickable(element) && !HoldsButton(element)) return $"[Link] {LinkText(element)}{state}";
             return null;
         }
 
-        /// <summary>An element with its own click handling and no buttons or fields inside.</summary>
+        /// <summary>An element with its own click handling and no fields inside (a row may hold
+        /// buttons of its own).</summary>
         private static bool Clickable(VisualElement element)
         {
             return element.HasCallback(typeof(ClickEvent))
-                && !Shown(element).Any(e => e != element && (e is Button || e is BaseField<string> || e is BaseField<bool>));
+                && !Shown(element).Any(e => e != element && (e is BaseField<string> || e is BaseField<bool>));
+        }
+
+        /// <summary>Whether a shown button stands inside the element.</summary>
+        private static bool HoldsButton(VisualElement element)
+        {
+            return Shown(element).Any(e => e != element && e is Button);
         }
 
         /// <summary>A button's wording: its own text, else its btn__text or nav__label label,
@@ -285,7 +292,7 @@ namespace UnityEngine.UIElements
             if (Clickable(element))
             {
                 found.Add(new KeyValuePair<string, VisualElement>(LinkText(element), element));
-                return;
+                if (!HoldsButton(element)) return;
             }
             foreach (var child in element.hierarchyChildren) Clickables(child, found);
         }
