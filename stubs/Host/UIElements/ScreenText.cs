@@ -213,6 +213,7 @@ namespace UnityEngine.UIElements
                     string caption = string.IsNullOrEmpty(toggle.text) ? fieldLabel : toggle.text;
                     return $"Toggle{(string.IsNullOrEmpty(caption) ? "" : $" \"{caption}\"")} = {(toggle.value ? "on" : "off")}{state}";
                 case DropdownField list:
+                    if (named.Length == 0 && !string.IsNullOrEmpty(list.name)) named = $" \"{list.name}\"";
                     var choices = list.choices.Count > 30 ? list.choices.Take(30).Append($"… {list.choices.Count - 30} more") : list.choices;
                     return $"Dropdown{named} = {list.value} [{string.Join("|", choices)}]{state}";
                 case TextElement label:
@@ -298,7 +299,8 @@ namespace UnityEngine.UIElements
         }
 
         /// <summary>The shown fields with their labels, in tree order: `field` elements by their
-        /// label, check boxes by their text, unlabelled text boxes by their placeholder.</summary>
+        /// label, check boxes by their text, unlabelled text boxes by their placeholder,
+        /// unlabelled drop-downs by their name.</summary>
         private static void Fields(VisualElement element, string fieldLabel, List<KeyValuePair<string, VisualElement>> found)
         {
             if (element.Hidden) return;
@@ -315,6 +317,8 @@ namespace UnityEngine.UIElements
                 found.Add(new KeyValuePair<string, VisualElement>(toggle.text, toggle));
             if (element is TextField box && fieldLabel == null && !string.IsNullOrEmpty(box.placeholder))
                 found.Add(new KeyValuePair<string, VisualElement>(box.placeholder, box));
+            if (element is DropdownField list && fieldLabel == null && !string.IsNullOrEmpty(list.name))
+                found.Add(new KeyValuePair<string, VisualElement>(list.name, list));
             foreach (var child in element.hierarchyChildren) Fields(child, fieldLabel, found);
         }
 
