@@ -15,12 +15,7 @@ namespace QuavaNex.Tests
         /// <summary>Logs the demo store's owner in, opens billing and types the commands there.</summary>
         static PlayerRun AtCounter(string home, params string[] commands)
         {
-            string[] start =
-            {
-                "wait 2", "go /login", "wait 1", "fill Email ID = " + DemoData.DemoEmail, "fill Password = " + DemoData.DemoPassword,
-                "click Log in", "wait 2", "go /billing", "wait 1",
-            };
-            return PlayerRun.Run(home, "-demo", start.Concat(commands).ToArray());
+            return PlayerRun.Run(home, "-demo", PlayerRun.DemoLogin("go /billing", "wait 1").Concat(commands).ToArray());
         }
 
         /// <summary>Types a medicine's name in the search box and presses Enter, which adds the

@@ -156,12 +156,7 @@ namespace QuavaNex.Tests
         /// <summary>The owner's login on the player, then the commands.</summary>
         public static string[] LoggedIn(params string[] commands)
         {
-            string[] start =
-            {
-                "wait 2", "go /login", "wait 1", "fill Email ID = " + DemoData.DemoEmail, "fill Password = " + DemoData.DemoPassword,
-                "click Log in", "wait 2",
-            };
-            return start.Concat(commands).ToArray();
+            return PlayerRun.DemoLogin(commands);
         }
 
         /// <summary>

@@ -63,6 +63,18 @@ namespace QuavaNex.Tests
                 return new PlayerRun { ExitCode = process.ExitCode, Output = output.ToString(), Home = home };
         }
 
+        /// <summary>The commands that log the demo store's owner in from the screen the player
+        /// starts on, then the given ones.</summary>
+        public static string[] DemoLogin(params string[] then)
+        {
+            string[] login =
+            {
+                "wait 2", "go /login", "wait 1", "fill Email ID = " + DemoData.DemoEmail, "fill Password = " + DemoData.DemoPassword,
+                "click Log in", "wait 2",
+            };
+            return login.Concat(then).ToArray();
+        }
+
         /// <summary>Opens the store this run left, to check what the jobs wrote.</summary>
         public AppServices OpenStore() => AppServices.Open(DataDirectory);
 

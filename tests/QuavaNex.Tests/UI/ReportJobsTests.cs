@@ -23,12 +23,7 @@ namespace QuavaNex.Tests
         public static PlayerRun Run(string home, params string[] commands)
         {
             FakeBrowser();
-            string[] login =
-            {
-                "wait 2", "go /login", "wait 1", "fill Email ID = " + DemoData.DemoEmail, "fill Password = " + DemoData.DemoPassword,
-                "click Log in", "wait 2",
-            };
-            return PlayerRun.Run(home, "-demo", login.Concat(commands).ToArray());
+            return PlayerRun.Run(home, "-demo", PlayerRun.DemoLogin(commands));
         }
 
         /// <summary>The store the run left, with the owner signed in.</summary>

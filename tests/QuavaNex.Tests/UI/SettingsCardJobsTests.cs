@@ -18,12 +18,7 @@ namespace QuavaNex.Tests
         /// commands there.</summary>
         static PlayerRun InCard(string home, string card, params string[] commands)
         {
-            string[] start =
-            {
-                "wait 2", "go /login", "wait 1", "fill Email ID = " + DemoData.DemoEmail, "fill Password = " + DemoData.DemoPassword,
-                "click Log in", "wait 2", "go /settings?section=" + card, "wait 1",
-            };
-            return PlayerRun.Run(home, "-demo", start.Concat(commands).ToArray());
+            return PlayerRun.Run(home, "-demo", PlayerRun.DemoLogin("go /settings?section=" + card, "wait 1").Concat(commands).ToArray());
         }
 
         /// <summary>A PNG of the given size in bytes: a real one, padded at the end.</summary>

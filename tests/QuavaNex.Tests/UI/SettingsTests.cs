@@ -21,12 +21,7 @@ namespace QuavaNex.Tests
         /// commands there.</summary>
         static PlayerRun InSection(string home, string args, string section, params string[] commands)
         {
-            string[] start =
-            {
-                "wait 2", "go /login", "wait 1", "fill Email ID = " + DemoData.DemoEmail, "fill Password = " + DemoData.DemoPassword,
-                "click Log in", "wait 2", "go /settings?section=" + section, "wait 1",
-            };
-            return PlayerRun.Run(home, args, start.Concat(commands).ToArray());
+            return PlayerRun.Run(home, args, PlayerRun.DemoLogin("go /settings?section=" + section, "wait 1").Concat(commands).ToArray());
         }
 
         /// <summary>A loopback port nobody is listening on.</summary>

@@ -19,10 +19,7 @@ namespace QuavaNex.Tests
 {
     public class UpdateJobsTests
     {
-        static readonly string[] LogIn =
-        {
-            "wait 2", "go /login", "wait 1", "fill Email ID = " + DemoData.DemoEmail, "fill Password = " + DemoData.DemoPassword, "click Log in", "wait 2",
-        };
+        static readonly string[] LogIn = PlayerRun.DemoLogin();
 
         /// <summary>A demo store put in place by a first run, in a new HOME; its data folder.</summary>
         static string SeededStore(out string home)
