@@ -1,6 +1,6 @@
 /*
- * The built-in reader of pack photos (LabelReader): the lines the OCR engine reads off the test
- * photo Data/dolo650.png, and a pack that prints its details the other common ways.
+ * The built-in reader of pack photos (LabelReader) on a pack that prints its details the other
+ * common ways; the test photo Data/dolo650.png is read through the OCR engine in OcrTests.
  */
 using System.Collections.Generic;
 using QuavaNex.Core;
@@ -15,23 +15,6 @@ namespace QuavaNex.Tests
             var list = new List<OcrLine>();
             foreach (var (height, text) in lines) list.Add(new OcrLine { Text = text, Height = height });
             return list;
-        }
-
-        /// <summary>The lines and heights tesseract 5 reads off Data/dolo650.png.</summary>
-        [Fact]
-        public void ThePackPhotosLinesFillNameBatchAndManufacturer()
-        {
-            LabelGuess guess = LabelReader.Parse(Lines(
-                (51, "Dolo 650"), (31, "Paracetamol IP 650 mg"), (15, "15 Tablets"), (20, "Micro Labs Limited"),
-                (17, "B.No. DOB2451"), (21, "MFG. 08/2025 EXP. 07/2028"), (24, "M.R.P. Rs. 33.60 (Incl. of all taxes)")));
-
-            Assert.Equal("Dolo 650", guess.Name);
-            Assert.Equal("DOB2451", guess.BatchNo);
-            Assert.Equal("Micro Labs Limited", guess.Manufacturer);
-            Assert.Equal("Paracetamol IP 650 mg", guess.GenericName);
-            Assert.Equal("2028-07", guess.Expiry);
-            Assert.Equal("33.60", guess.Mrp);
-            Assert.Equal("15", guess.UnitsPerPack);
         }
 
         [Fact]

@@ -43,6 +43,10 @@ namespace QuavaNex.Tests
             Assert.Equal("Dolo 650", guess.Name);
             Assert.Equal("DOB2451", guess.BatchNo);
             Assert.Equal("Micro Labs Limited", guess.Manufacturer);
+            Assert.Equal("Paracetamol IP 650 mg", guess.GenericName);
+            Assert.Equal("2028-07", guess.Expiry);
+            Assert.Equal("33.60", guess.Mrp);
+            Assert.Equal("15", guess.UnitsPerPack);
         }
 
         [Fact]
